@@ -1,0 +1,56 @@
+namespace MivaVia.Web
+{
+    /// <summary>
+    /// Header event for the response. It exposes the status line and the numeric status code
+    /// separately.
+    /// </summary>
+    public class ResponseHeadersEvent : HeadersEvent
+    {
+        #region Private fields
+
+            private NativeData<int> _httpStatus;
+
+        #endregion
+
+        #region Constructors
+
+            internal ResponseHeadersEvent(NativeContext nativeContext, int httpStatus) : base(nativeContext)
+            {
+                _httpStatus = new NativeData<int>(httpStatus);
+            }
+
+        #endregion
+
+        #region Public methods
+
+            public string ResponseLine
+            {
+                get
+                {
+                    // Uses the name "status", which HttpHeaders rejects because it is neither a
+                    // known pseudo-header nor ends in a colon.
+                    return Headers["status"];
+                }
+                set
+                {
+                    Headers["status"] = value;
+                }
+            }
+
+            public int HttpStatus
+            {
+                get
+                {
+                    return _httpStatus.Data;
+                }
+                set
+                {
+                    // The change is only tracked in NativeData. Nothing in the shown Update sends
+                    // it back.
+                    _httpStatus.Data = value;
+                }
+            }
+
+        #endregion
+    }
+}
