@@ -127,7 +127,7 @@ namespace MivaVia.Web
             {
                 // Both outcomes stop later processing. The flag only picks whether the connection
                 // stays open afterwards.
-                _status = keepConnection ? FilterStatus.RequestHandled : FilterStatus.RequestHandledTerminate;
+                _status = keepConnection ? FilterStatus.FinishedKeepConn : FilterStatus.Finished;
             }
 
         #endregion

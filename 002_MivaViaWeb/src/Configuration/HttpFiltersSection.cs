@@ -17,10 +17,10 @@ namespace MivaVia.Web.Configuration
         #region Private fields
         
             /// <summary>
-            /// A null name makes the filter elements direct children of the section, with no
+            /// An empty name makes the filter elements direct children of the section, with no
             /// wrapping element.
             /// </summary>
-            private static ConfigurationProperty _propFilters = new ConfigurationProperty(null, typeof(HttpFilterCollection), null, ConfigurationPropertyOptions.IsDefaultCollection);
+            private static ConfigurationProperty _propFilters = new ConfigurationProperty("", typeof(HttpFilterCollection), null, ConfigurationPropertyOptions.IsDefaultCollection);
             /// <summary>
             /// Error detail defaults to LocalOnly when the attribute is absent.
             /// </summary>
