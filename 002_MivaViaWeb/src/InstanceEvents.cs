@@ -35,10 +35,6 @@ namespace MivaVia.Web
 
 		public event EventHandler<AccessDeniedEventArgs> AccessDenied;
 
-		/// <summary>
-		/// AuthComplete is not among the events that EnumerateEvents tests, so a handler here alone
-		/// sets no bit in the mask.
-		/// </summary>
 		public event EventHandler<AuthCompleteEventArgs> AuthComplete;
 
 		public event EventHandler<SendResponseEventArgs> SendResponse;
@@ -154,10 +150,8 @@ namespace MivaVia.Web
 			if (this.UrlMap != null)
 				events |= FilterEvent.UrlMap;
 
-			// Setting a flag twice has no effect, so this repeated test does not change the
-			// result.
-			if (this.Authentication != null)
-				events |= FilterEvent.Authentication;
+			if (this.AuthComplete != null)
+				events |= FilterEvent.AuthComplete;
 
 			if (this.AccessDenied != null)
 				events |= FilterEvent.AccessDenied;

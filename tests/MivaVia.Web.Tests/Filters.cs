@@ -141,7 +141,18 @@ namespace MivaVia.Web.Tests
 				e.Context.Username = "bob";
 				e.Context.Password = "pw";
 			};
-			events.AuthComplete += (sender, e) => Console.WriteLine("AUTH_USER {0}", e.Context.ServerVariables["AUTH_USER"]);
+		}
+
+		public void Dispose()
+		{
+		}
+	}
+
+	public class AuthCompleteFilter : IHttpFilter
+	{
+		public void Init(IFilterEvents events)
+		{
+			events.AuthComplete += (sender, e) => Console.WriteLine("LOGON {0} {1} {2} {3}", e.Context.LogonUser.Name, e.Context.LogonUser.IsAuthenticated, e.Context.Url, e.Context.Headers["Host:"]);
 		}
 
 		public void Dispose()

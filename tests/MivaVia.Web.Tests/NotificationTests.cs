@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -84,6 +85,16 @@ namespace MivaVia.Web.Tests
 				host.Get("/index.html", "Authorization: Basic YWxpY2U6c2VjcmV0\r\n");
 				Assert.Contains("USER alice:secret", host.Output);
 				Assert.Contains("LOG 127.0.0.1 bob ", host.Output);
+			}
+		}
+
+		[Fact]
+		public void AuthCompleteAloneArrivesWithTheRequestsUser()
+		{
+			using (Host host = new Host(Layout.Filter(typeof(AuthCompleteFilter))))
+			{
+				host.Get("/index.html", "Authorization: Basic YWxpY2U6c2VjcmV0\r\n");
+				Assert.Contains("LOGON " + Environment.UserName + " True /index.html localhost", host.Output);
 			}
 		}
 
