@@ -33,10 +33,10 @@ namespace MivaVia.Web
 
             private void ThrowOnBadFormat(string headerName)
             {
-                // Allowed names are the pseudo-headers method, URL and version, or names ending in
-                // a colon such as "Host:". The check is case-sensitive. A null name throws
+                // Allowed names are the pseudo-headers method, URL, version and status, or names
+                // ending in a colon such as "Host:". The check is case-sensitive. A null name throws
                 // NullReferenceException.
-                if (!headerName.Equals("method") && !headerName.Equals("URL") && !headerName.Equals("version") && !headerName.EndsWith(":"))
+                if (!headerName.Equals("method") && !headerName.Equals("URL") && !headerName.Equals("version") && !headerName.Equals("status") && !headerName.EndsWith(":"))
                 {
                     throw new MalformedHeaderException(headerName);
                 }

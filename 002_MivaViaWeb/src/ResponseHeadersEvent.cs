@@ -27,8 +27,6 @@ namespace MivaVia.Web
             {
                 get
                 {
-                    // Uses the name "status", which HttpHeaders rejects because it is neither a
-                    // known pseudo-header nor ends in a colon.
                     return Headers["status"];
                 }
                 set

@@ -178,7 +178,8 @@ namespace MivaVia.Web.Tests
 		{
 			events.SendResponse += (sender, e) =>
 			{
-				Console.WriteLine("RESPONSE {0} {1}", e.Context.HttpStatus, e.Context.Headers["Server:"]);
+				Console.WriteLine("RESPONSE {0} {1} {2}", e.Context.HttpStatus, e.Context.ResponseLine, e.Context.Headers["Server:"]);
+				e.Context.ResponseLine = "404 Not Found";
 				e.Context.Headers["X-Filtered:"] = "yes";
 				e.Context.Headers.Remove("Server:");
 			};

@@ -109,14 +109,15 @@ namespace MivaVia.Web.Tests
 		}
 
 		[Fact]
-		public void ChangedResponseHeadersReachTheClient()
+		public void ChangedResponseHeadersAndStatusLineReachTheClient()
 		{
 			using (Host host = new Host(Layout.Filter(typeof(ResponseFilter))))
 			{
 				string response = host.Get("/index.html");
+				Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", response);
 				Assert.Contains("\r\nX-Filtered: yes\r\n", response);
 				Assert.DoesNotContain("Server:", response);
-				Assert.Contains("RESPONSE 200 IisHost/1.0", host.Output);
+				Assert.Contains("RESPONSE 200 200 OK IisHost/1.0", host.Output);
 			}
 		}
 
