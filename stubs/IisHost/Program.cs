@@ -134,7 +134,6 @@ namespace IisHost
 		private readonly NetworkStream _stream;
 		private readonly IntPtr _record = Native.Open();
 		private readonly int _id = ++_lastId;
-		private bool _ended;
 		private int _status;
 		private int _bytesSent;
 
@@ -181,12 +180,10 @@ namespace IisHost
 
 		/// <summary>
 		/// Raises one notification when a filter registered it, and sends what filters wrote to the
-		/// client. False once the request is ended.
+		/// client. False when a filter ended the request.
 		/// </summary>
 		private bool Notify(FilterEvent type, params int[] n)
 		{
-			if (_ended)
-				return false;
 			if ((_mask & type) == 0)
 				return true;
 			FilterStatus status = _bridge.Notify(_id, type, _record, n);
@@ -201,8 +198,7 @@ namespace IisHost
 				_status = 500;
 				Send(Text.GetBytes("HTTP/1.1 500 Internal Server Error\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
 			}
-			_ended = status == FilterStatus.Finished || status == FilterStatus.FinishedKeepConn || status == FilterStatus.Error;
-			return !_ended;
+			return status != FilterStatus.Finished && status != FilterStatus.FinishedKeepConn && status != FilterStatus.Error;
 		}
 
 		private static int Length(string value)
@@ -246,9 +242,7 @@ namespace IisHost
 				}
 			}
 
-			_ended = false;
 			Notify(FilterEvent.EndOfRequest);
-			_ended = false;
 			string[] log = { remote.Address.ToString(), user, local.Address.ToString(), method, url, query };
 			int[] numbers = { _status, 0, _bytesSent, raw.Length, (int)watch.ElapsedMilliseconds };
 			for (int i = 0; i < log.Length; i++)
@@ -264,7 +258,6 @@ namespace IisHost
 				line.Append(' ').Append(Get("number:" + i));
 
 			_client.Close();
-			_ended = false;
 			Notify(FilterEvent.EndOfNetSession);
 			Console.WriteLine(line);
 			_bridge.EndSession(_id);

@@ -309,19 +309,20 @@ int CloseHandle(void *handle)
 
 /* The IIS stand-in's side. Keys: var:NAME, req:NAME, resp:NAME (a server variable or header),
  * url, path, user, password, log:0 to log:5, number:0 to number:4, raw, client; Stub_Get also takes
- * request and response (the headers as lines, without pseudo-headers) and readable (1 when the
- * mapped path is readable by others). */
+ * response (the response headers as lines, without the status pseudo-header) and readable (1 when
+ * the mapped path is readable by others). */
 
 static char **text_field(record *r, const char *key, int **length)
 {
-	*length = NULL;
+	*length = !strcmp(key, "raw") ? &r->raw_length : !strcmp(key, "client") ? &r->client_length : NULL;
+	if (!strcmp(key, "raw")) return &r->raw;
+	if (!strcmp(key, "client")) return &r->client;
 	if (!strcmp(key, "url")) return &r->url;
 	if (!strcmp(key, "path")) return &r->path;
 	if (!strcmp(key, "user")) return &r->user;
 	if (!strcmp(key, "password")) return &r->password;
 	if (!strncmp(key, "log:", 4)) return &r->log[atoi(key + 4) % 6];
-	*length = !strcmp(key, "raw") ? &r->raw_length : !strcmp(key, "client") ? &r->client_length : NULL;
-	return !*length ? NULL : !strcmp(key, "raw") ? &r->raw : &r->client;
+	return NULL;
 }
 
 static pair **list_field(record *r, const char *key, const char **name)
@@ -393,12 +394,12 @@ int Stub_Get(record *r, const char *key, char *buffer, int size)
 		struct stat info;
 		snprintf(text, sizeof(text), "%d", r->path && !stat(r->path, &info) && (info.st_mode & S_IROTH));
 		value = text;
-	} else if (!strcmp(key, "request") || !strcmp(key, "response")) {
+	} else if (!strcmp(key, "response")) {
 		static char lines[65536];
-		pair *item = !strcmp(key, "request") ? r->request : r->response;
+		pair *item;
 		lines[0] = 0;
-		for (; item; item = item->next)
-			if (well_formed(item->name) && item->name[strlen(item->name) - 1] == ':')
+		for (item = r->response; item; item = item->next)
+			if (item->name[strlen(item->name) - 1] == ':')
 				snprintf(lines + strlen(lines), sizeof(lines) - strlen(lines), "%s %s\r\n", item->name, item->value);
 		value = lines;
 	} else if (strchr(key, ':')) {
