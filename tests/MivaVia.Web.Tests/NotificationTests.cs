@@ -170,12 +170,13 @@ namespace MivaVia.Web.Tests
 		}
 
 		[Fact]
-		public void ACustomErrorPageIsServedWithoutDetails()
+		public void ACustomErrorPageIsServedAndLaterFiltersMissOnlyTheFailedNotification()
 		{
-			using (Host host = new Host(Layout.Filter(typeof(ThrowingFilter)), "errorDetail=\"Off\" errorPage=\"custom.html\""))
+			using (Host host = new Host(Layout.Filter(typeof(ThrowingFilter)) + Layout.Filter(typeof(RecorderFilter)), "errorDetail=\"Off\" errorPage=\"custom.html\"", "PreProcHeaders,EndOfRequest"))
 			{
 				File.WriteAllText(Path.Combine(Path.GetDirectoryName(host.Native), "bin", "custom.html"), "custom $event");
 				Assert.EndsWith("\r\n\r\ncustom PreProcHeaders", host.Get("/index.html"));
+				Assert.Equal(new[] { "EndOfRequest 1" }, Events(host.Output));
 			}
 		}
 
