@@ -4,7 +4,8 @@
 // in the user's local application data folder): each element is a node, its element name the node's
 // class, its "name" attribute the node's name and its other attributes the node's properties. A
 // missing file starts as a fresh W3SVC with site 1. Created nodes and set properties reach the file
-// on CommitChanges; deletions at once.
+// on CommitChanges; deletions at once. Entries reached from one another share one tree, and each
+// write saves that whole tree.
 using System;
 using System.Collections.Generic;
 using System.IO;
