@@ -397,10 +397,11 @@ namespace IisHost
 			TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
 			listener.Start();
 			object gate = new object();
+			// Ctrl+C (SIGINT), or SIGTERM: handled from here on, before "Listening on" is printed
+			UnixSignal[] signals = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
 			new Thread(delegate ()
 			{
-				// Ctrl+C (SIGINT), or SIGTERM
-				UnixSignal.WaitAny(new UnixSignal[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+				UnixSignal.WaitAny(signals);
 				lock (gate)
 				{
 					Console.WriteLine("Stopping");
