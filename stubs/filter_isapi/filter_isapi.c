@@ -386,7 +386,8 @@ int Stub_Get(record *r, const char *key, char *buffer, int size)
 	const char *name;
 	if (field) {
 		value = *field;
-		length = field_length ? *field_length : value ? (int)strlen(value) : -1;
+		if (field_length)
+			length = *field_length;
 	} else if (!strncmp(key, "number:", 7)) {
 		snprintf(text, sizeof(text), "%d", r->numbers[atoi(key + 7) % 5]);
 		value = text;
