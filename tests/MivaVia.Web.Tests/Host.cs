@@ -103,8 +103,9 @@ namespace MivaVia.Web.Tests
 		{
 			if (!_process.HasExited)
 				Process.Start("kill", "-INT " + _process.Id).WaitForExit();
-			_process.WaitForExit(30000);
-			_process.WaitForExit();
+			// The wait without a bound flushes the redirected output; ExitCode throws when it is still running.
+			if (_process.WaitForExit(30000))
+				_process.WaitForExit();
 			return _process.ExitCode;
 		}
 
