@@ -183,7 +183,7 @@ namespace MivaVia.Web
 
                 string responseHeader = string.Format(             
                         template,
-                        DateTime.UtcNow.ToString("d MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture),
+                        DateTime.UtcNow.ToString("r", CultureInfo.InvariantCulture),
                         payload.Length,
                         ServerVariables["SERVER_SOFTWARE"]);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Security.Principal;
 using System.Text;
 using System.Configuration;
@@ -81,7 +82,7 @@ namespace MivaVia.Web
 			// Placeholders are plain text replacements; "$process" tokens are distinct whole
 			// names, so the order here does not mix them up.
 			StringBuilder payload		= new StringBuilder(ErrorPage.GetErrorPage(context));
-			payload	= payload.Replace("$title", exp.Message);
+			payload	= payload.Replace("$title", WebUtility.HtmlEncode(exp.Message));
 			payload	= payload.Replace("$scope", "Filter Processing Error");
 			payload	= payload.Replace("$event", Enum.GetName(filterEvent.GetType(), filterEvent));
 			// With no filter type the $instance placeholder becomes empty.
@@ -89,8 +90,8 @@ namespace MivaVia.Web
 			payload = payload.Replace("$processId", currProcess.Id.ToString());
 			payload = payload.Replace("$processName", currProcess.ProcessName + ".exe");
 			payload = payload.Replace("$processAccount", WindowsIdentity.GetCurrent().Name);
-			payload = payload.Replace("$exception", exceptionMessage);
-			payload = payload.Replace("$stack", exp.StackTrace);
+			payload = payload.Replace("$exception", WebUtility.HtmlEncode(exceptionMessage));
+			payload = payload.Replace("$stack", WebUtility.HtmlEncode(exp.StackTrace));
 			payload	= payload.Replace("$filterversion", Assembly.GetExecutingAssembly().GetName().Version.ToString());
 			payload	= payload.Replace("$clrversion", Assembly.GetExecutingAssembly().ImageRuntimeVersion);
 

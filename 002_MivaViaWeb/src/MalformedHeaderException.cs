@@ -35,6 +35,7 @@ namespace MivaVia.Web
 
 		protected MalformedHeaderException(SerializationInfo info, StreamingContext context) : base(info, context) 
 		{ 
+			_headerName	= info.GetString("HeaderName");
 		}
 
 		public string HeaderName
@@ -43,6 +44,12 @@ namespace MivaVia.Web
 			{
 				return _headerName;
 			}
+		}
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("HeaderName", _headerName);
 		}
 	}
 }

@@ -41,6 +41,7 @@ namespace MivaVia.Web
 
             protected NotSupportedHeaderException(SerializationInfo info, StreamingContext context) : base(info, context)
             {
+                _headerName = info.GetString("HeaderName");
             }
 
         #endregion
@@ -53,6 +54,16 @@ namespace MivaVia.Web
                 {
                     return _headerName;
                 }
+            }
+
+        #endregion
+
+        #region Public methods
+
+            public override void GetObjectData(SerializationInfo info, StreamingContext context)
+            {
+                base.GetObjectData(info, context);
+                info.AddValue("HeaderName", _headerName);
             }
 
         #endregion

@@ -230,7 +230,7 @@ namespace MivaVia.Web.Tests
 	{
 		public void Init(IFilterEvents events)
 		{
-			events.PreProcHeaders += (sender, e) => { throw new InvalidOperationException("boom"); };
+			events.PreProcHeaders += (sender, e) => { throw new InvalidOperationException("boom at " + e.Context.Url); };
 		}
 
 		public void Dispose()

@@ -161,9 +161,11 @@ namespace MivaVia.Web.Tests
 		{
 			using (Host host = new Host(Layout.Filter(typeof(ThrowingFilter)), attributes))
 			{
-				string response = host.Get("/index.html", from: from);
+				string response = host.Get("/index.html?a=1&b=2", from: from);
 				Assert.StartsWith("HTTP/1.1 200 OK", response);
-				Assert.Equal(details, response.Contains("InvalidOperationException: boom"));
+				// The message and stack trace show as text: the URL's "&" and the stack's "<Init>" come encoded
+				Assert.Equal(details, response.Contains("InvalidOperationException: boom at /index.html?a=1&amp;b=2"));
+				Assert.DoesNotContain("<Init>", response);
 				Assert.Equal(!details, response.Contains("An error occurred while processing your request."));
 				Assert.Contains("Unhandled exception while processing filter notification", host.EventLog);
 			}

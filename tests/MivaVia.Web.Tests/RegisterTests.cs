@@ -39,17 +39,21 @@ namespace MivaVia.Web.Tests
 		{
 			string native = Layout.Create(Layout.Filter(typeof(UrlMapFilter)) + Layout.Filter(typeof(RawAndLogFilter)));
 			IProxySetup setup = new ProxySetup();
-			AppDomain domain = (AppDomain)setup.LoadDomain(native);
-			try
+			// The second pass loads the domain again after the host unloaded it
+			for (int pass = 0; pass < 2; pass++)
 			{
-				RegisterProbe probe = (RegisterProbe)domain.CreateInstanceFromAndUnwrap(typeof(RegisterProbe).Assembly.Location, typeof(RegisterProbe).FullName);
-				string created;
-				Assert.Equal(FilterEvent.UrlMap | FilterEvent.ReadRawData | FilterEvent.Log, probe.Register(out created));
-				Assert.Equal("UrlMap,RawAndLog", created);
-			}
-			finally
-			{
-				setup.UnloadDomain();
+				AppDomain domain = (AppDomain)setup.LoadDomain(native);
+				try
+				{
+					RegisterProbe probe = (RegisterProbe)domain.CreateInstanceFromAndUnwrap(typeof(RegisterProbe).Assembly.Location, typeof(RegisterProbe).FullName);
+					string created;
+					Assert.Equal(FilterEvent.UrlMap | FilterEvent.ReadRawData | FilterEvent.Log, probe.Register(out created));
+					Assert.Equal("UrlMap,RawAndLog", created);
+				}
+				finally
+				{
+					setup.UnloadDomain();
+				}
 			}
 		}
 	}

@@ -42,13 +42,12 @@ namespace MivaVia.Web.Hosting
 
 		void IProxySetup.UnloadDomain()
 		{
-			// _domain is not cleared after unloading, so a later LoadDomain returns the unloaded
-			// domain.
 			if (_domain != null)
 			{
 				try
 				{
 					AppDomain.Unload(_domain);
+					_domain = null;
 				}
 				catch(Exception exp)
 				{
