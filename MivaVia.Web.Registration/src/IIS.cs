@@ -44,7 +44,7 @@ namespace MivaVia.Web.Registration
 		{
 			try {
 				Console.Write("IIS: Add ISAPI Filter {0} to /LM/W3SVC ... ", filterName);
-				DirectoryEntry entry = new DirectoryEntry("IIS://localhost/W3SVC");
+				DirectoryEntry entry = new DirectoryEntry(AdsPath_IisRoot);
 				DirectoryEntry filtersNode = GetFiltersNode(entry);
 				// Removing any existing entry before creating it makes a repeated install replace
 				// the filter instead of failing on a duplicate name.
@@ -68,18 +68,17 @@ namespace MivaVia.Web.Registration
 		{
 			try {
 				Console.Write("IIS: Remove ISAPI Filter {0} from /LM/W3SVC ... ", filterName);
-				DirectoryEntry entry = new DirectoryEntry("IIS://localhost/W3SVC");
+				DirectoryEntry entry = new DirectoryEntry(AdsPath_IisRoot);
 				DirectoryEntry filtersNode = GetFiltersNode(entry);
 				RemoveFilterNode(filtersNode, filterName);
 				UnsetFilterName(filtersNode, filterName);
 				Console.WriteLine("done");
 				if (isRecursive) {
 					foreach (DirectoryEntry item in entry.Children) {
-						DirectoryEntry entry2 = item;
-						if (entry2.SchemaClassName.Equals("IIsWebServer")) {
+						if (item.SchemaClassName.Equals(IIsWebServer)) {
 							// Site entries under W3SVC are named by their numeric site ID, which
 							// is why the name is parsed back into an int.
-							RemoveFilter(int.Parse(entry2.Name), filterName);
+							RemoveFilter(int.Parse(item.Name), filterName);
 						}
 					}
 				}
@@ -92,12 +91,12 @@ namespace MivaVia.Web.Registration
 		{
 			try {
 				Console.Write("IIS: Add ISAPI Filter {0} to /LM/W3SVC/{1} ... ", filterName, siteId);
-				DirectoryEntry webService = new DirectoryEntry("IIS://localhost/W3SVC");
-				DirectoryEntry directoryEntry = FindWebServer(webService, siteId);
-				if (directoryEntry == null) {
+				DirectoryEntry webService = new DirectoryEntry(AdsPath_IisRoot);
+				DirectoryEntry webServer = FindWebServer(webService, siteId);
+				if (webServer == null) {
 					Console.WriteLine("\n     There is no web site with Id = " + siteId);
 				} else {
-					DirectoryEntry filtersNode = GetFiltersNode(directoryEntry);
+					DirectoryEntry filtersNode = GetFiltersNode(webServer);
 					RemoveFilterNode(filtersNode, filterName);
 					UnsetFilterName(filtersNode, filterName);
 					AddFilterNode(filtersNode, filterName, filterPath);
@@ -113,12 +112,12 @@ namespace MivaVia.Web.Registration
 		{
 			try {
 				Console.Write("IIS: Remove ISAPI Filter {0} from /LM/W3SVC/{1} ... ", filterName, siteId);
-				DirectoryEntry webService = new DirectoryEntry("IIS://localhost/W3SVC");
-				DirectoryEntry directoryEntry = FindWebServer(webService, siteId);
-				if (directoryEntry == null) {
+				DirectoryEntry webService = new DirectoryEntry(AdsPath_IisRoot);
+				DirectoryEntry webServer = FindWebServer(webService, siteId);
+				if (webServer == null) {
 					Console.WriteLine("\n     There is no web site with Id = " + siteId);
 				} else {
-					DirectoryEntry filtersNode = GetFiltersNode(directoryEntry);
+					DirectoryEntry filtersNode = GetFiltersNode(webServer);
 					RemoveFilterNode(filtersNode, filterName);
 					UnsetFilterName(filtersNode, filterName);
 					Console.WriteLine("done");
@@ -134,7 +133,7 @@ namespace MivaVia.Web.Registration
 		private static DirectoryEntry FindWebServer(DirectoryEntry webService, int siteId)
 		{
 			foreach (DirectoryEntry item in webService.Children) {
-				if (item.SchemaClassName.Equals("IIsWebServer") && item.Name.Equals(siteId.ToString())) {
+				if (item.SchemaClassName.Equals(IIsWebServer) && item.Name.Equals(siteId.ToString())) {
 					return item;
 				}
 			}
@@ -148,43 +147,42 @@ namespace MivaVia.Web.Registration
 		private static DirectoryEntry GetFiltersNode(DirectoryEntry entry)
 		{
 			foreach (DirectoryEntry item in entry.Children) {
-				if (item.SchemaClassName.Equals("IIsFilters")) {
+				if (item.SchemaClassName.Equals(IIsFilters)) {
 					return item;
 				}
 			}
-			return entry.Invoke("Create", new object[2] {
-				"IIsFilters",
+			return entry.Invoke(AdsMethod_Create, new object[2] {
+				IIsFilters,
 				"Filters"
 			}) as DirectoryEntry;
 		}
 		
 		private static void AddFilterNode(DirectoryEntry webFilters, string filterName, string filterPath)
 		{
-			DirectoryEntry val = webFilters.Invoke("Create", new object[2] {
-				"IIsFilter",
+			DirectoryEntry filterNode = webFilters.Invoke(AdsMethod_Create, new object[2] {
+				IIsFilter,
 				filterName
 			}) as DirectoryEntry;
-			val.InvokeSet("FilterDescription", new object[1] {
+			filterNode.InvokeSet("FilterDescription", new object[1] {
 				filterName
 			});
-			val.InvokeSet("FilterEnabled", new object[1] {
+			filterNode.InvokeSet("FilterEnabled", new object[1] {
 				true
 			});
-			val.InvokeSet("FilterPath", new object[1] {
+			filterNode.InvokeSet("FilterPath", new object[1] {
 				filterPath
 			});
-			val.CommitChanges();
-			val.Close();
+			filterNode.CommitChanges();
+			filterNode.Close();
 		}
 		
 		private static void RemoveFilterNode(DirectoryEntry webFilters, string filterName)
 		{
-			foreach (DirectoryEntry item in webFilters.Children) {
-				DirectoryEntry entry = item;
+			foreach (DirectoryEntry entry in webFilters.Children) {
 				// Matching ignores case, so "Filter.NET_v1.0.1" and "filter.net_v1.0.1" are
 				// treated as the same filter.
-				if (entry.SchemaClassName.Equals("IIsFilter") && entry.Name.ToLower().Equals(filterName.ToLower())) {
-					webFilters.Invoke("Delete", new object[2] {
+				if (entry.SchemaClassName.Equals(IIsFilter) && entry.Name.ToLower().Equals(filterName.ToLower())) {
+					webFilters.Invoke(AdsMethod_Delete, new object[2] {
 						entry.SchemaClassName,
 						entry.Name
 					});
@@ -204,15 +202,15 @@ namespace MivaVia.Web.Registration
 		/// </summary>
 		private static void _SetFilterName(DirectoryEntry webFilters, string filterName, bool toAdd)
 		{
-			string text = webFilters.InvokeGet("FilterLoadOrder") as string;
-			text = RemoveFromList(text, filterName);
+			string loadOrder = webFilters.InvokeGet("FilterLoadOrder") as string;
+			loadOrder = RemoveFromList(loadOrder, filterName);
 			if (toAdd) {
 				// When the remaining list is empty this leaves a trailing comma, as in
 				// "Filter.NET_v1.0.1,"; RemoveFromList skips the empty element on the next read.
-				text = filterName + "," + text;
+				loadOrder = filterName + "," + loadOrder;
 			}
 			webFilters.InvokeSet("FilterLoadOrder", new object[1] {
-				text
+				loadOrder
 			});
 			webFilters.CommitChanges();
 		}
@@ -231,22 +229,21 @@ namespace MivaVia.Web.Registration
 		/// A null list gives "". Empty elements are dropped and matching ignores case, so ",a,,B,"
 		/// with "b" gives "a".
 		/// </summary>
-		private static string RemoveFromList(string commaSeparatedList, string newElementName)
+		private static string RemoveFromList(string commaSeparatedList, string elementName)
 		{
-			string[] array = ((commaSeparatedList != null) ? commaSeparatedList.Split(new char[1] {
+			string[] elements = ((commaSeparatedList != null) ? commaSeparatedList.Split(new char[1] {
 				','
 			}) : new string[0]);
-			string text = "";
-			string[] array2 = array;
-			foreach (string text2 in array2) {
-				if (!string.IsNullOrEmpty(text2) && !text2.ToLower().Equals(newElementName.ToLower())) {
-					if (!string.IsNullOrEmpty(text)) {
-						text += ",";
+			string list = "";
+			foreach (string element in elements) {
+				if (!string.IsNullOrEmpty(element) && !element.ToLower().Equals(elementName.ToLower())) {
+					if (!string.IsNullOrEmpty(list)) {
+						list += ",";
 					}
-					text += text2;
+					list += element;
 				}
 			}
-			return text;
+			return list;
 		}
 	}
 }

@@ -27,57 +27,54 @@ namespace MivaVia.Web.Registration
 		
 		private static void Main(string[] args)
 		{
-			// num is the index of the next argument to read; flag means install; flag2 means
-			// server-wide scope; result holds the site ID.
-			int num = 0;
-			int num2 = args.Length;
-			bool flag = false;
-			bool flag2 = true;
-			int result = 0;
-			if (num2 == 0) {
+			int index = 0;
+			int count = args.Length;
+			bool install = false;
+			bool serverScope = true;
+			int siteId = 0;
+			if (count == 0) {
 				Usage();
 				return;
 			}
-			if (num >= num2) {
+			if (index >= count) {
 				Usage();
 				Console.WriteLine("Too few arguments.\r\n");
 				return;
 			}
-			if (!args[num].ToLower().Equals("-i") && !args[num].ToLower().Equals("-u")) {
+			if (!args[index].ToLower().Equals("-i") && !args[index].ToLower().Equals("-u")) {
 				Usage();
 				Console.WriteLine("Wrong option specified. Please use [-i] or [-u] to install or uninstall Filter.NET.\r\n");
 				return;
 			}
-			flag = args[num].ToLower().Equals("-i");
-			num++;
+			install = args[index].ToLower().Equals("-i");
+			index++;
 			// Any argument after -i must be "-s <ID>"; -u accepts no further arguments, and any
 			// extras are rejected just below.
-			if (flag && num < num2) {
-				flag2 = false;
-				if (!args[num].ToLower().Equals("-s")) {
+			if (install && index < count) {
+				serverScope = false;
+				if (!args[index].ToLower().Equals("-s")) {
 					Usage();
 					Console.WriteLine("Wrong option specified. Please use [-s] for a site ID.\r\n");
 					return;
 				}
-				num++;
-				if (num >= num2) {
+				index++;
+				if (index >= count) {
 					Usage();
 					Console.WriteLine("Too few arguments.\r\n");
 					return;
 				}
-				string value = args[num];
-				if (!int.TryParse(value, out result)) {
+				if (!int.TryParse(args[index], out siteId)) {
 					Console.WriteLine("Wrong option specified. When using the [-s] option, the site ID must numeric.");
 					return;
 				}
-				num++;
+				index++;
 			}
-			if (num < num2) {
+			if (index < count) {
 				Usage();
 				Console.WriteLine("Too many arguments\r\n");
 				return;
 			}
-			if (flag) {
+			if (install) {
 				// The module is taken from the current directory, so the tool must be run from the
 				// folder that holds filter_isapi.dll.
 				string currentDirectory = Directory.GetCurrentDirectory();
@@ -85,13 +82,13 @@ namespace MivaVia.Web.Registration
 				// reported and skipped.
 				Ntfs.AddDirectoryACL("IIS_WPG", currentDirectory);
 				Ntfs.AddDirectoryACL("ASPNET", currentDirectory);
-				if (flag2) {
-					Iis.AddFilter("Filter.NET_v1.0.1", Path.Combine(currentDirectory, "filter_isapi.dll"));
+				if (serverScope) {
+					Iis.AddFilter(ISAPI_NAME, Path.Combine(currentDirectory, ISAPI_DLL));
 				} else {
-					Iis.AddFilter(result, "Filter.NET_v1.0.1", Path.Combine(currentDirectory, "filter_isapi.dll"));
+					Iis.AddFilter(siteId, ISAPI_NAME, Path.Combine(currentDirectory, ISAPI_DLL));
 				}
 			} else {
-				Iis.RemoveFilter("Filter.NET_v1.0.1", isRecursive: true);
+				Iis.RemoveFilter(ISAPI_NAME, isRecursive: true);
 			}
 			// IIS is restarted even when an earlier step printed an error, so the filter
 			// configuration is reloaded either way.
