@@ -35,8 +35,8 @@ namespace MivaVia.Web
                     if (_identity == null)
                     {
                         // Read the variables
-                        string logonUser = ServerVariables["LOGON_USER"];
-                        string authType = ServerVariables["AUTH_TYPE"];
+                        string logonUser = ServerVariables[ServerVariable.LOGON_USER];
+                        string authType = ServerVariables[ServerVariable.AUTH_TYPE];
 
                         // Check if the user is authenticated
                         bool impersonated = !string.IsNullOrEmpty(logonUser) || (!string.IsNullOrEmpty(authType) && !authType.ToLower().Equals("basic"));

@@ -23,8 +23,8 @@ namespace MivaVia.Web
                 NativeGetter nativeGet = new NativeGetter(Populate);
                 // Both buffers have room for 257 characters, which caps what the native read can
                 // return.
-                _username = new NativeString(257, nativeGet);
-                _password = new NativeString(257, nativeGet);
+                _username = new NativeString(NativeMethods.SF_MAX_USERNAME, nativeGet);
+                _password = new NativeString(NativeMethods.SF_MAX_PASSWORD, nativeGet);
             }
 
         #endregion

@@ -64,10 +64,10 @@ namespace MivaVia.Web
             {
                 get
                 {
-                    string remoteAddr = ServerVariables["REMOTE_ADDR"];
+                    string remoteAddr = ServerVariables[ServerVariable.REMOTE_ADDR];
                     // An empty REMOTE_ADDR is never local. Otherwise loopback or a match with the
                     // server's own address counts.
-                    return !string.IsNullOrEmpty(remoteAddr) && (remoteAddr == "127.0.0.1" || remoteAddr == "::1" || remoteAddr == ServerVariables["LOCAL_ADDR"]);
+                    return !string.IsNullOrEmpty(remoteAddr) && (remoteAddr == "127.0.0.1" || remoteAddr == "::1" || remoteAddr == ServerVariables[ServerVariable.LOCAL_ADDR]);
                 }
             }
 
@@ -113,10 +113,10 @@ namespace MivaVia.Web
                     // Existing bytes keep their place and the new data lands after them.
                     index = _bytes.Length;
 
-                    byte[] array = new byte[_bytes.Length + data.Length];
-                    Array.Copy(_bytes, array, _bytes.Length);
+                    byte[] buffer = new byte[_bytes.Length + data.Length];
+                    Array.Copy(_bytes, buffer, _bytes.Length);
                     
-                    _bytes = array;
+                    _bytes = buffer;
                 }
 
                 // Copy back
@@ -185,7 +185,7 @@ namespace MivaVia.Web
                         template,
                         DateTime.UtcNow.ToString("r", CultureInfo.InvariantCulture),
                         payload.Length,
-                        ServerVariables["SERVER_SOFTWARE"]);
+                        ServerVariables[ServerVariable.SERVER_SOFTWARE]);
 
                 NativeMethods.WriteClient(_nativeContext, Encoding.ASCII.GetBytes(responseHeader + payload)); 
                 return FilterStatus.Finished;

@@ -43,7 +43,7 @@ namespace MivaVia.Web
 
 		private static string GetErrorPage(ContextEvent context)
 		{
-			Configuration.HttpFiltersSection filtersSection	= ConfigurationManager.GetSection("httpFilters") as Configuration.HttpFiltersSection;
+			Configuration.HttpFiltersSection filtersSection	= ConfigurationManager.GetSection(Configuration.HttpFiltersSection.FiltersSectionName) as Configuration.HttpFiltersSection;
 
 			if (Configuration.ErrorDetail.On == filtersSection.ErrorDetail)
 			{

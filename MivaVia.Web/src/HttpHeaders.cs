@@ -24,7 +24,7 @@ namespace MivaVia.Web
             {
                 _nativeContext = nativeContext;
                 _setCollection = setCollection;
-                _getCollection = new Dictionary<string, string>(30);
+                _getCollection = new Dictionary<string, string>(NativeMethods.MIN_HEADER_COUNT);
             }
 
         #endregion
@@ -36,7 +36,7 @@ namespace MivaVia.Web
                 // Allowed names are the pseudo-headers method, URL, version and status, or names
                 // ending in a colon such as "Host:". The check is case-sensitive. A null name throws
                 // NullReferenceException.
-                if (!headerName.Equals("method") && !headerName.Equals("URL") && !headerName.Equals("version") && !headerName.Equals("status") && !headerName.EndsWith(":"))
+                if (!headerName.Equals(HttpHeader.Method) && !headerName.Equals(HttpHeader.Url) && !headerName.Equals(HttpHeader.Version) && !headerName.Equals(HttpHeader.Status) && !headerName.EndsWith(":"))
                 {
                     throw new MalformedHeaderException(headerName);
                 }

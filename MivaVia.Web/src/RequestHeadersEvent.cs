@@ -22,11 +22,11 @@ namespace MivaVia.Web
                 // before Update.
                 get
                 {
-                    return Headers["method"];
+                    return Headers[HttpHeader.Method];
                 }
                 set
                 {
-                    Headers["method"] = value;
+                    Headers[HttpHeader.Method] = value;
                 }
             }
 
@@ -34,11 +34,11 @@ namespace MivaVia.Web
             {
                 get
                 {
-                    return Headers["URL"];
+                    return Headers[HttpHeader.Url];
                 }
                 set
                 {
-                    Headers["URL"] = value;
+                    Headers[HttpHeader.Url] = value;
                 }
             }
 
@@ -46,11 +46,11 @@ namespace MivaVia.Web
             {
                 get
                 {
-                    return Headers["version"];
+                    return Headers[HttpHeader.Version];
                 }
                 set
                 {
-                    Headers["version"] = value;
+                    Headers[HttpHeader.Version] = value;
                 }
             }
 

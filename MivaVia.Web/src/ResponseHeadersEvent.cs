@@ -27,11 +27,11 @@ namespace MivaVia.Web
             {
                 get
                 {
-                    return Headers["status"];
+                    return Headers[HttpHeader.Status];
                 }
                 set
                 {
-                    Headers["status"] = value;
+                    Headers[HttpHeader.Status] = value;
                 }
             }
 
@@ -43,8 +43,7 @@ namespace MivaVia.Web
                 }
                 set
                 {
-                    // The change is only tracked in NativeData. Nothing in the shown Update sends
-                    // it back.
+                    // The change is only tracked in NativeData; no Update sends it back.
                     _httpStatus.Data = value;
                 }
             }

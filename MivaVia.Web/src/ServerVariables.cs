@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MivaVia.Web
 {
 	/// <summary>
-	/// No member shown here uses this delegate.
+	/// Fills the buffers of the NativeStrings that share it in one native call.
 	/// </summary>
 	internal delegate void NativeGetter();
 
@@ -294,7 +294,7 @@ namespace MivaVia.Web
 
 			// The initial capacity of 30 only sizes the table in advance; more names can still be
 			// added.
-			_getCollection = new Dictionary<string, string>(30);
+			_getCollection = new Dictionary<string, string>(NativeMethods.MIN_VARIABLE_COUNT);
 		}
 
 		/// <summary>

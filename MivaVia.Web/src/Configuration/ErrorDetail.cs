@@ -2,7 +2,7 @@ namespace MivaVia.Web.Configuration
 {
     /// <summary>
     /// Provides access to the values of the 'errorDetail' attribute of the 
-    /// httpDetails configuration element.
+    /// httpFilters configuration element.
     /// </summary>
     public enum ErrorDetail
     {

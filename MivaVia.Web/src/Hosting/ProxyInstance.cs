@@ -30,7 +30,7 @@ namespace MivaVia.Web.Hosting
 					_instanceEventsList = new List<InstanceEvents>();
 
 					// Get a handle to the MivaVia configuration section
-					Configuration.HttpFiltersSection section = ConfigurationManager.GetSection("httpFilters") as Configuration.HttpFiltersSection;
+					Configuration.HttpFiltersSection section = ConfigurationManager.GetSection(Configuration.HttpFiltersSection.FiltersSectionName) as Configuration.HttpFiltersSection;
 
 					// Filters are created and later called in the order they are listed in
 					// configuration.
